@@ -31,10 +31,10 @@ public class RazorLightTemplateEngine : IEmailTemplateEngine
     public RazorLightTemplateEngine(ICachingProvider cachingProvider)
     {
         _cachingProvider = cachingProvider;
-        // The engine is built with its own in-memory caching provider, and compiled templates are
+        // The engine is built with the received caching provider, and compiled templates are
         // stored there under the keys from GenerateTemplateKey.
         _engine = new RazorLightEngineBuilder()
-            .UseMemoryCachingProvider()
+            .UseCachingProvider(_cachingProvider)
             .Build();
     }
 
