@@ -98,11 +98,12 @@ public class RazorLightTemplateEngine : IEmailTemplateEngine
                     List<ExpandoObject> list = new List<ExpandoObject>();
                     foreach (object entry in nestedList)
                     {
-                        // Conversion stops at the first entry that is not a dictionary. If that is
-                        // the very first entry, as in a list of strings, the list stays empty and
-                        // the original enumerable is kept.
+                        // Conversion stops at the first entry that is not a dictionary, and the
+                        // entries converted so far are dropped, so a list of strings or a mixed
+                        // list keeps the original enumerable whole.
                         if (entry is not IDictionary<string, object> dictionary)
                         {
+                            list.Clear();
                             break;
                         }
 
