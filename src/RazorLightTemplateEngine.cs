@@ -76,16 +76,16 @@ public class RazorLightTemplateEngine : IEmailTemplateEngine
     /// <summary>
     /// Converts a dictionary to an ExpandoObject for use with RazorLight ViewBag.
     /// </summary>
-    private ExpandoObject DictionaryToViewBag(IDictionary<string, object> viewBag)
+    private ExpandoObject DictionaryToViewBag(IDictionary<string, object> data)
     {
         ExpandoObject result = new ExpandoObject();
         // ExpandoObject implements this dictionary interface, so each key added through it becomes
         // a dynamic member that the template reads as ViewBag.Key.
         IDictionary<string, object?> dict = result;
 
-        if (viewBag != null)
+        if (data != null)
         {
-            foreach (KeyValuePair<string, object> item in viewBag)
+            foreach (KeyValuePair<string, object> item in data)
             {
                 // Handle nested dictionaries or collections
                 object? value = item.Value;
