@@ -144,7 +144,7 @@ public class RazorLightTemplateEngine : IEmailTemplateEngine
                 stringBuilder.Append(b.ToString("x2"));
             }
 
-            return $"template_{stringBuilder.ToString()}";
+            return $"template_{stringBuilder}";
         }
     }
 }
